@@ -10,8 +10,6 @@ using SolleRa.WpfModule.Controls.ViewModels;
 using System.Windows.Controls;
 using SolleRa.Config;
 using SolleRa.S7;
-using SolleRa.S7.Wpf;
-using SolleRa.S7.WatchModel;
 using SolleRa.Sugar;
 using Alarm;
 

@@ -166,3 +166,43 @@ public class ParamConfigItem
     /// </summary>
     public SaveMode SaveMode { get; set; } = SaveMode.Average;
 }
+
+/// <summary>
+/// 参数触发方式
+/// </summary>
+public enum TriggerMode
+{
+    /// <summary>
+    /// 周期触发
+    /// </summary>
+    Cycle,
+
+    /// <summary>
+    /// 节点触发
+    /// </summary>
+    Node
+}
+
+/// <summary>
+/// 参数保存方式
+/// </summary>
+public enum SaveMode
+{
+    /// <summary>
+    /// 按平均值保存
+    /// </summary>
+    Average,
+
+    /// <summary>
+    /// 每次触发保存一条数据
+    /// </summary>
+    PerTrigger
+}
+
+/// <summary>
+/// 工位配置文件内容
+/// </summary>
+public class StationSettings
+{
+    public List<BizSettingsBase> Configs { get; set; } = [];
+}

@@ -10,9 +10,7 @@ using System.Collections.Generic;
 using System;
 using SolleRa.WpfModule.Data.Utils;
 using Data.Models;
-using SolleRa.S7.Protocols;
 using System.Windows;
-using HandyControl.Controls;
 
 namespace Module.Biz.ViewModels
 {
