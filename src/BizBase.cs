@@ -263,9 +263,9 @@ public class BizBase<T>
             EventCenter.Instance.Publish(machineName, vin);
             _logger.Info(machineName + "接收到零件码，广播扫码事件，零件码：" + vin);
         }
-        catch
+        catch (Exception e)
         {
-            // ignored
+            _logger.Error(e, machineName + "广播扫码事件失败，零件码：" + vin);
         }
 
         // 写入反馈节点
@@ -320,8 +320,10 @@ public class BizBase<T>
             await _viewModelAdapter.UpdateStartStatusAsync(Vin, Title);
         }
 
-        // Without a part code the cycle still runs but no product or process is stored and
-        // _processId keeps the previous cycle's id.
+        // Cleared first, so a failed save leaves no id and the end signal cannot re-stop the
+        // previous cycle's process. Without a part code the cycle still runs but no product or
+        // process is stored.
+        _processId = 0;
         if (!string.IsNullOrEmpty(Vin))
         {
             //保存产品至系统(如存在则跳过)
@@ -359,7 +361,14 @@ public class BizBase<T>
         _cycleTimer = new System.Threading.Timer(async _ =>
         {
             if (!_isRunning) return;
-            await HandleQueryData();
+            try
+            {
+                await HandleQueryData();
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, Title + "循环采集数据失败");
+            }
         }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(_settings.TriggerCycle));
     }
 
@@ -389,7 +398,14 @@ public class BizBase<T>
             _logger.Debug($"{Title}收到数据采集触发信号: {triggerValue}");
 
             //获得点焊机焊接信息数据
-            await HandleQueryData();
+            try
+            {
+                await HandleQueryData();
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, Title + "触发采集数据失败");
+            }
         });
     }
 

@@ -13,6 +13,11 @@ public class S7Plc
     private readonly Dictionary<string, object> _values = [];
     private readonly Dictionary<string, List<Action<object>>> _watchers = [];
 
+    /// <summary>
+    /// False plays a lost connection: reads throw.
+    /// </summary>
+    public bool IsConnected { get; set; } = true;
+
     public void Watch(S7PlcNode node, Action<object> onChange)
     {
         lock (_values)
@@ -42,6 +47,7 @@ public class S7Plc
     /// </summary>
     public Dictionary<string, object> ReadNodes(List<S7PlcNode> nodes)
     {
+        if (!IsConnected) throw new IOException("PLC未连接");
         lock (_values)
         {
             return nodes.ToDictionary(n => n.Title, n => _values.GetValueOrDefault(n.Key)!);

@@ -84,6 +84,23 @@ public class BizBaseTests
     }
 
     [Fact]
+    public async Task FailedRead_InEitherMode_DoesNotStopCollectionAfterReconnect()
+    {
+        foreach (var mode in new[] { TriggerMode.Cycle, TriggerMode.Node })
+        {
+            var station = new TestStation(Settings("read-fails", mode, Param("Current"))).Bound().Running();
+            station.Plc.GetPlc().IsConnected = false;
+            station.Write("Trigger", 1);
+            await Task.Delay(150);
+
+            station.Plc.GetPlc().IsConnected = true;
+            station.Write("Trigger", 2);
+            for (var i = 0; i < 100 && station.Sugar.Table<TestRecord>().Count == 0; i++) await Task.Delay(50);
+            Assert.NotEmpty(station.Sugar.Table<TestRecord>());
+        }
+    }
+
+    [Fact]
     public void NoParameters_ShowsErrorRaisesAlarmAndSavesNothing()
     {
         var station = new TestStation(Settings("no-params")).Bound().Running();

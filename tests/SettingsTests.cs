@@ -73,11 +73,12 @@ public class SettingsTests
         vm.SelectedModelColumn = vm.ModelColumnNames[1];
         Assert.Equal("Voltage", vm.PropertyName);
 
-        vm.LoadFromModel(new ParamConfigItem { Range = (1, 9) });
-        Assert.Equal((1.0, 9.0), vm.ToModel().Range);
+        vm.LoadFromModel(new ParamConfigItem { Range = (1, 9), SaveMode = SaveMode.PerTrigger, PlotName = "力矩" });
+        var item = vm.ToModel();
+        Assert.Equal(((1.0, 9.0), SaveMode.PerTrigger, "力矩"), (item.Range, item.SaveMode, item.PlotName));
 
         vm.PropertyName = "Own";
         vm.CopyFrom(new RobotParamSettingsViewModel { Name = "other" });
-        Assert.Equal(("other", "Own"), (vm.Name, vm.PropertyName));
+        Assert.Equal(("other", "Own", SaveMode.Average, ""), (vm.Name, vm.PropertyName, vm.ToModel().SaveMode, vm.ToModel().PlotName));
     }
 }

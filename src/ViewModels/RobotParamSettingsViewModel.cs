@@ -44,7 +44,13 @@ namespace Module.Biz.ViewModels
         private bool _isShowLabel = true;
 
         [ObservableProperty]
+        private string _plotName = string.Empty;
+
+        [ObservableProperty]
         private string _unit = string.Empty;
+
+        [ObservableProperty]
+        private SaveMode _saveMode = SaveMode.Average;
 
         [ObservableProperty]
         private double _rangeMin = 0.0;
@@ -143,6 +149,8 @@ namespace Module.Biz.ViewModels
             //表示绘图的key
             PlotKey = item.PlotKey;
 
+            PlotName = item.PlotName;
+
             //是否绘图
             IsShowPlot = item.IsShowPlot;
 
@@ -153,6 +161,8 @@ namespace Module.Biz.ViewModels
             //范围配置 
             RangeMin = item.Range.Item1;
             RangeMax = item.Range.Item2;
+
+            SaveMode = item.SaveMode;
         }
         #endregion
 
@@ -169,9 +179,11 @@ namespace Module.Biz.ViewModels
                 NodeKey = NodeKey,
                 PropertyName = PropertyName,
                 PlotKey = PlotKey,
+                PlotName = PlotName,
                 IsShowPlot = IsShowPlot,
                 IsShowLabel = IsShowLabel,
                 Unit = Unit,
+                SaveMode = SaveMode,
             };
             // Item1 is the minimum and Item2 the maximum, the same order LoadFromModel reads. A
             // minimum above the maximum is stored as given.
@@ -205,6 +217,8 @@ namespace Module.Biz.ViewModels
             RangeMin = other.RangeMin;
             RangeMax = other.RangeMax;
             PlotKey = other.PlotKey;
+            PlotName = other.PlotName;
+            SaveMode = other.SaveMode;
             IsShowPlot = other.IsShowPlot;
             IsShowLabel = other.IsShowLabel;
             // An empty or null PropertyName on the source keeps this editor's own value. The model

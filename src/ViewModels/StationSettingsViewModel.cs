@@ -57,7 +57,7 @@ namespace Module.Biz.ViewModels
         }
 
         /// <summary>
-        /// 将参数写回当前工位；编辑器没有的字段（保存方式、趋势图名称）沿用原参数
+        /// 将参数写回当前工位
         /// </summary>
         private void WriteBackParams()
         {
@@ -66,11 +66,6 @@ namespace Module.Biz.ViewModels
             foreach (var param in Params)
             {
                 var item = param.ToModel();
-                if (SelectedStation.ParamConfigs.TryGetValue(item.Name, out var old))
-                {
-                    item.SaveMode = old.SaveMode;
-                    item.PlotName = old.PlotName;
-                }
                 configs[item.Name] = item;
             }
             SelectedStation.ParamConfigs = configs;
