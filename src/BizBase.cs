@@ -452,18 +452,18 @@ public class BizBase<T>
         }
 
         var values = Plc.ReadNodes(nodeDict.Values.ToList());
-        var valueDict = new Dictionary<string, object>();
+        var nodeTitleDict = new Dictionary<string, object>();
         foreach (var kvp in nodeDict)
         {
             // Maps property name to node title; the adapter looks values up by this title, because
             // ReadNodes results are keyed by node title.
-            valueDict.Add(kvp.Key, kvp.Value.Title);
+            nodeTitleDict.Add(kvp.Key, kvp.Value.Title);
         }
 
         //更新UI
         if (_viewModelAdapter != null)
         {
-            await _viewModelAdapter.UpdateDataDisplayAsync(valueDict, values);
+            await _viewModelAdapter.UpdateDataDisplayAsync(nodeTitleDict, values);
         }
 
         //保存到公共模块，保存后以原始命名法返回
@@ -492,10 +492,10 @@ public class BizBase<T>
 
     private async void HandleEnd(object value)
     {
-        var b = bool.Parse(value.ToString() ?? "false");
+        var isEnd = bool.Parse(value.ToString() ?? "false");
         // An end signal without a preceding start is ignored, so StopProcess runs once per cycle.
         if (!_isRunning) return;
-        if (!b) return;
+        if (!isEnd) return;
 
         _logger.Debug(Title + "收到结束信号");
 

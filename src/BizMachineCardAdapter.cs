@@ -86,10 +86,10 @@ public class BizMachineCardAdapter : IBizViewModelAdapter
             // 更新图表
             if (_chartPropertyName != null && nodeDict.ContainsKey(_chartPropertyName))
             {
-                var chartNodeKey = nodeDict[_chartPropertyName];
+                var chartNodeTitle = nodeDict[_chartPropertyName];
                 // nodeDict values are node titles, which key the values dictionary; non-numeric
                 // readings are not plotted.
-                if (values.TryGetValue(chartNodeKey.ToString(), out var chartValue))
+                if (values.TryGetValue(chartNodeTitle.ToString(), out var chartValue))
                 {
                     if (double.TryParse(chartValue?.ToString(), out var doubleValue))
                     {
@@ -100,9 +100,9 @@ public class BizMachineCardAdapter : IBizViewModelAdapter
 
             // 更新指标
             _machineCardViewModel.Metrics.Clear();
-            foreach (var node in nodeDict) //node.Key：参数节点显示名称，node.Value：参数名称
+            foreach (var node in nodeDict) //node.Key：参数属性名，node.Value：节点名称
             {
-                if (values.TryGetValue(node.Value.ToString(), out var value)) //根据参数名称读取PLC点位示数
+                if (values.TryGetValue(node.Value.ToString(), out var value)) //根据节点名称读取PLC点位示数
                 {
                     _machineCardViewModel.Metrics.Add(new MetricItem
                     {
