@@ -159,8 +159,8 @@ namespace Module.Biz.ViewModels
             Unit = item.Unit;
 
             //范围配置 
-            RangeMin = item.Range.Item1;
-            RangeMax = item.Range.Item2;
+            RangeMin = item.Range.Min;
+            RangeMax = item.Range.Max;
 
             SaveMode = item.SaveMode;
         }
@@ -185,8 +185,7 @@ namespace Module.Biz.ViewModels
                 Unit = Unit,
                 SaveMode = SaveMode,
             };
-            // Item1 is the minimum and Item2 the maximum, the same order LoadFromModel reads. A
-            // minimum above the maximum is stored as given.
+            // A minimum above the maximum is stored as given.
             config.Range = (RangeMin, RangeMax);
 
             return config;
